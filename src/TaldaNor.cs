@@ -146,7 +146,7 @@ namespace AlnoNor
             if (_Options.Contains("wpclass="))
             {
                 int pos0 = _Options.IndexOf("wpclass=");
-                cssclass = _Options.Substring(pos0 + 8);
+                cssclass = _Options.Substring(pos0 + 8).Split('|')[0];
             }
             if (!string.IsNullOrEmpty(cssclass))
             {

@@ -1,0 +1,31 @@
+// Plain stand-in for SharePoint Server's farm and utilities (Microsoft.SharePoint.Administration,
+// .Utilities), which can't be had here: only the members that the web part calls.
+using System;
+
+namespace Microsoft.SharePoint.Administration
+{
+    public class SPFarm
+    {
+        public static SPFarm Local
+        {
+            get { return new SPFarm(); }
+        }
+
+        public Version BuildVersion
+        {
+            get { return new Version((string)SiteData.Site.Attribute("buildVersion")); }
+        }
+    }
+}
+
+namespace Microsoft.SharePoint.Utilities
+{
+    public static class SPUtility
+    {
+        // the server's clock, in UTC; SPTimeZone.UTCToLocalTime turns it into the web's time
+        public static DateTime GetServerNow(SPWeb web)
+        {
+            return DateTime.UtcNow;
+        }
+    }
+}
