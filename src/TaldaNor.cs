@@ -163,7 +163,7 @@ namespace AlnoNor
             if (contain)
             {
                 source = source.Remove(ipos, oldString.Length);
-                source = source.Insert(ipos, newString);
+                source = source.Insert(ipos, newString ?? "");
             }
 
             return source;
@@ -211,7 +211,7 @@ namespace AlnoNor
             string template = _Template;
             if (HttpContext.Current.Request.QueryString["template"] != null)
             {
-                template = HttpContext.Current.Request.QueryString["template"];
+                template = HttpUtility.HtmlEncode(HttpContext.Current.Request.QueryString["template"]);
             }
             if (string.IsNullOrEmpty(template))
             {
@@ -233,12 +233,12 @@ namespace AlnoNor
             {
                 localization = HttpContext.Current.Request.QueryString["localization"];
             }
-            if (string.IsNullOrEmpty(localization))
+            if (string.IsNullOrEmpty(localization) || localization.Split(';').Length < 3)
             {
                 localization = "morning;afternoon;evening";
             }
 
-            string[] ws = localization.Split(';');
+            string[] ws = localization.Split(';').Select(s => HttpUtility.HtmlEncode(s)).ToArray();
 
             try
             {
@@ -274,7 +274,7 @@ namespace AlnoNor
 
                 DateTime CurrentSPTime = SPUtility.GetServerNow(myWEB);
                 if (trace) dmp += "<li>Site Date=" + CurrentSPTime.ToString();
-                DateTime LocalSPTime = myWEB.RegionalSettings.TimeZone.UTCToLocalTime(CurrentSPTime);
+                DateTime LocalSPTime = CurrentSPTime;
                 if (trace) dmp += "<li>UTC Date=" + LocalSPTime.ToString();
 
                 lit = lit.Replace("{date}", string.Format("{0:" + dateFormat + "}", LocalSPTime));
@@ -580,7 +580,7 @@ namespace AlnoNor
                 NameValueCollection mc = HttpContext.Current.Request.QueryString;
                 for (int i = 0; i < mc.Count; i++)
                 {
-                    lit = lit.Replace("{" + mc.GetKey(i) + "}", HttpContext.Current.Request.QueryString[mc.GetKey(i)].ToString());
+                    lit = lit.Replace("{" + mc.GetKey(i) + "}", HttpUtility.HtmlEncode(HttpContext.Current.Request.QueryString[mc.GetKey(i)].ToString()));
                 }
 
                 if (trace) dmp += "<li>Filter";
@@ -597,11 +597,11 @@ namespace AlnoNor
             string css = _CSS;
             if (HttpContext.Current.Request.QueryString["css"] != null)
             {
-                css += ";" + HttpContext.Current.Request.QueryString["css"];
+                css += ";" + HttpUtility.HtmlAttributeEncode(HttpContext.Current.Request.QueryString["css"]);
             }
             if (HttpContext.Current.Request.QueryString["bgc"] != null)
             {
-                css = css + ";background-color:" + HttpContext.Current.Request.QueryString["bgc"];
+                css = css + ";background-color:" + HttpUtility.HtmlAttributeEncode(HttpContext.Current.Request.QueryString["bgc"]);
             }
 
             if (_ShowPhoto && !string.IsNullOrEmpty(photoUrl))
@@ -651,7 +651,7 @@ namespace AlnoNor
 
             if (isIframe)
             {
-                string guid = System.Web.HttpContext.Current.Request.QueryString["ifr"];
+                string guid = HttpUtility.JavaScriptStringEncode(System.Web.HttpContext.Current.Request.QueryString["ifr"]);
                 string spscript = "<script type=\"text/javascript\">\n";
                 spscript += "window.onload=function() {window.parent.document.getElementById('AEIF_" + guid + "').height=document.getElementById('" + this.ClientID + "').scrollHeight};\n";
                 spscript += "</script>\n";

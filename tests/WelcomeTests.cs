@@ -16,15 +16,15 @@ namespace AlnoNor.Tests
         [Fact]
         public void GreetsTheSignedInUser()
         {
-            string html = Run(Example, "template=Good {timeofday} {username}, {department}");
+            string html = Run(Example, "template=Good {timeofday} {username} of {department} %26 Marketing");
             Assert.Contains("<div id=\"welcome\" class=\"AEWC AEWebpart\">", html);
-            Assert.Matches("Good (morning|afternoon|evening) Alice Smith, Sales", html);
+            Assert.Matches("Good (morning|afternoon|evening) Alice Smith of Sales &amp; Marketing", html);
         }
 
         [Theory]
         [InlineData(11, "localization=", "morning")]
         [InlineData(12, "", "Nachmittag")]
-        [InlineData(17, "localization=early;late;night", "late")]
+        [InlineData(17, "localization=early;l'apres-midi;night", "l&#39;apres-midi")]
         [InlineData(18, "", "Abend")]
         public void ChoosesTheTimeOfDayByTheWebsLocalHour(int hour, string query, string timeOfDay)
         {
@@ -45,14 +45,14 @@ namespace AlnoNor.Tests
         public void FillsTheUserPlaceholders()
         {
             string site = Copy(Page, "dateformat=D", "dateformat=yyyy-MM-dd");
-            string date = DateTime.UtcNow.AddMinutes(60).ToString("yyyy-MM-dd");
-            Assert.Matches(@">alice@contoso\.local\|i:0#\.w\|contoso\\alice\|7\|contoso\\alice\|" + date + @"\|\d\d?:\d\d</td>",
+            DateTime local = DateTime.UtcNow.AddMinutes(60);
+            Assert.Matches(@">alice@contoso\.local\|i:0#\.w\|contoso\\alice\|7\|contoso\\alice\|" + local.ToString("yyyy-MM-dd") + @"\|0?" + local.Hour + @":\d\d</td>",
                 Run(site, "template={usermail}|{uid}|{id}|{accountname}|{date}|{time}"));
         }
 
         [Theory]
         [InlineData("alice", "Alice Smith|Alice|Smith|Sales|Account Manager|Ten years in the northern region|+41 44 123 45 67|Key accounts|Zurich 3.14|Alice Smith|http://intranet.contoso.local/my/alice|alice@contoso.local|+41 79 123 45 67")]
-        [InlineData("bob", "Bob Jones|{firstname}|{lastname}|{department}|||{workphone}||{office}||||")]
+        [InlineData("bob", "Bob Jones||||||||||||")]
         public void FillsTheProfilePlaceholdersOfTheUserOrTheChosenUser(string user, string profile)
         {
             string site = Copy(Page, "UserId=\"\"", "UserId=\"i:0#.w|contoso\\" + user + "\"");
@@ -95,15 +95,15 @@ namespace AlnoNor.Tests
         [Fact]
         public void FillsTheRequestPlaceholders()
         {
-            Assert.Contains(">127.0.0.1|127.0.0.1|{ip2}|Bern</td>", Run(Example, "template={ip}|{ip3}|{ip2}|{city}&city=Bern"));
+            Assert.Contains(">127.0.0.1|127.0.0.1|{ip2}|St. John&#39;s</td>", Run(Example, "template={ip}|{ip3}|{ip2}|{city}&city=St. John's"));
         }
 
         [Fact]
         public void StylesThePartFromItsPropertyOptionsAndQuery()
         {
             string site = Copy(Page, "Options=\"dateformat=D\"", "Options=\"wpclass=AEWide|css=.AEWEinfo{color:navy}|dateformat=D\"");
-            string html = Run(site, "css=color:red&bgc=yellow");
-            string css = "padding:5px;font-size:14px;color:red;background-color:yellow";
+            string html = Run(site, "css=font-family:'Segoe UI'&bgc=yellow");
+            string css = "padding:5px;font-size:14px;font-family:&#39;Segoe UI&#39;;background-color:yellow";
             Assert.Contains("<div id=\"welcome\" class=\"AEWide\">", html);
             Assert.Contains("<div id=taldaNor class=TaldaNor style='overflow:hidden;" + css + "'>", html);
             Assert.Contains("<td class=AEWEinfo valign=top width=95% style='" + css + "'>Good", html);
@@ -139,10 +139,11 @@ namespace AlnoNor.Tests
         [Fact]
         public void AddsTheClientScripts()
         {
-            string html = Run(Example, "template={localtimeofday}&ifr=F00D");
+            // a localization of fewer than three parts falls back to the default
+            string html = Run(Example, "template={localtimeofday}&localization=Morgen;Tag&ifr=F00D'");
             Assert.Contains("aetof[1] = 'afternoon';", html);
             Assert.Contains("s = s.replace('{localtimeofday}',aetof[index]);", html);
-            Assert.Contains("getElementById('AEIF_F00D').height=document.getElementById('welcome').scrollHeight", html);
+            Assert.Contains("getElementById('AEIF_F00D\\u0027').height=document.getElementById('welcome').scrollHeight", html);
         }
 
         [Fact]

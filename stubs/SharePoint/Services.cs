@@ -22,10 +22,10 @@ namespace Microsoft.SharePoint.Utilities
 {
     public static class SPUtility
     {
-        // the server's clock, in UTC; SPTimeZone.UTCToLocalTime turns it into the web's time
+        // the server's clock, in the web's regional time zone
         public static DateTime GetServerNow(SPWeb web)
         {
-            return DateTime.UtcNow;
+            return web.RegionalSettings.TimeZone.UTCToLocalTime(DateTime.UtcNow);
         }
     }
 }
