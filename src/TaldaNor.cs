@@ -159,8 +159,7 @@ namespace AlnoNor
         private string ReplaceNoCase(string source, string oldString, string newString)
         {
             int ipos = source.IndexOf(oldString, StringComparison.OrdinalIgnoreCase);
-            bool contain = ipos >= 0;
-            if (contain)
+            if (ipos >= 0)
             {
                 source = source.Remove(ipos, oldString.Length);
                 source = source.Insert(ipos, newString ?? "");
@@ -174,8 +173,6 @@ namespace AlnoNor
             if (isDisabled)
                 return;
             
-            string pagesrc = System.Web.HttpContext.Current.Request.QueryString["wp"];
-
             bool isIframe = !string.IsNullOrEmpty(this.Page.Request.QueryString["ifr"]);
 
 
@@ -274,11 +271,10 @@ namespace AlnoNor
 
                 DateTime CurrentSPTime = SPUtility.GetServerNow(myWEB);
                 if (trace) dmp += "<li>Site Date=" + CurrentSPTime.ToString();
-                DateTime LocalSPTime = CurrentSPTime;
-                if (trace) dmp += "<li>UTC Date=" + LocalSPTime.ToString();
+                if (trace) dmp += "<li>UTC Date=" + CurrentSPTime.ToString();
 
-                lit = lit.Replace("{date}", string.Format("{0:" + dateFormat + "}", LocalSPTime));
-                lit = lit.Replace("{time}", LocalSPTime.ToShortTimeString());
+                lit = lit.Replace("{date}", string.Format("{0:" + dateFormat + "}", CurrentSPTime));
+                lit = lit.Replace("{time}", CurrentSPTime.ToShortTimeString());
 
                 lit = lit.Replace("{username}", user.Name);
                 lit = lit.Replace("{usermail}", user.Email);
@@ -288,11 +284,11 @@ namespace AlnoNor
 
                 lit = lit.Replace("{site}", myWEB.Title);
                 lit = lit.Replace("{page}", SPContext.Current.ListItemDisplayName);
-                lit = lit.Replace("{ip}", HttpContext.Current.Request.ServerVariables["Remote_Addr"].ToString());
+                lit = lit.Replace("{ip}", HttpContext.Current.Request.ServerVariables["Remote_Addr"]);
                 if (lit.Contains("{ip2}"))
                 {
                     if (HttpContext.Current.Request.ServerVariables["HTTP_X_FORWARDED_FOR"] != null)
-                        lit = lit.Replace("{ip2}", HttpContext.Current.Request.ServerVariables["HTTP_X_FORWARDED_FOR"].ToString());
+                        lit = lit.Replace("{ip2}", HttpContext.Current.Request.ServerVariables["HTTP_X_FORWARDED_FOR"]);
                 }
                 if (lit.Contains("{ip3}"))
                 {
@@ -369,9 +365,9 @@ namespace AlnoNor
 
                 if (trace) dmp += "<li>user placeholders processed";
                 string timeofday = "";
-                if (LocalSPTime.Hour < 12)
+                if (CurrentSPTime.Hour < 12)
                     timeofday = ws[0];
-                else if (LocalSPTime.Hour < 18)
+                else if (CurrentSPTime.Hour < 18)
                     timeofday = ws[1];
                 else
                     timeofday = ws[2];
@@ -580,7 +576,7 @@ namespace AlnoNor
                 NameValueCollection mc = HttpContext.Current.Request.QueryString;
                 for (int i = 0; i < mc.Count; i++)
                 {
-                    lit = lit.Replace("{" + mc.GetKey(i) + "}", HttpUtility.HtmlEncode(HttpContext.Current.Request.QueryString[mc.GetKey(i)].ToString()));
+                    lit = lit.Replace("{" + mc.GetKey(i) + "}", HttpUtility.HtmlEncode(HttpContext.Current.Request.QueryString[mc.GetKey(i)]));
                 }
 
                 if (trace) dmp += "<li>Filter";
@@ -606,10 +602,8 @@ namespace AlnoNor
 
             if (_ShowPhoto && !string.IsNullOrEmpty(photoUrl))
             {
-                string floatside = "";
-
                 lit = "<table class=AEWEtable width=100%><tr>" +
-                    "<td class=AEWEphoto width=5% valign=top style='padding-right:5px'><img src='" + photoUrl + "' style='" + photoWidth + floatside + "padding-top:5px' /></td>" +
+                    "<td class=AEWEphoto width=5% valign=top style='padding-right:5px'><img src='" + photoUrl + "' style='" + photoWidth + "padding-top:5px' /></td>" +
                     "<td class=AEWEinfo valign=top width=95% style='" + css + "'>" + lit + "</td></tr></table>";
             }
 
