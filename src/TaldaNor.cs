@@ -27,7 +27,7 @@ namespace AlnoNor
         private bool trace = false;
         private string lit = "";
         private string dmp = "";
-        private string myField = "";
+        private string filterValue = "";
         private bool isDisabled = false;
         private IWebPartField myProvider;
 
@@ -114,8 +114,8 @@ namespace AlnoNor
             dmp += "<li>ReceiveField";
             if (objField != null && !(objField is System.DBNull))
             {
-                myField = (string)objField;
-                dmp += ": Value=" + myField + "<br>";
+                filterValue = (string)objField;
+                dmp += ": Value=" + filterValue + "<br>";
             }
         }
 
@@ -145,8 +145,8 @@ namespace AlnoNor
             string cssclass = "";
             if (_Options.Contains("wpclass="))
             {
-                int pos0 = _Options.IndexOf("wpclass=");
-                cssclass = _Options.Substring(pos0 + 8).Split('|')[0];
+                int pos = _Options.IndexOf("wpclass=");
+                cssclass = _Options.Substring(pos + 8).Split('|')[0];
             }
             if (!string.IsNullOrEmpty(cssclass))
             {
@@ -176,13 +176,13 @@ namespace AlnoNor
             bool isIframe = !string.IsNullOrEmpty(this.Page.Request.QueryString["ifr"]);
 
 
-            string CSS = ".AEWEphoto IMG {border-radius:50%}";
+            string styleSheet = ".AEWEphoto IMG {border-radius:50%}";
             string dateFormat = "D";
             string pageOptions = _Options;
             string[] opts = pageOptions.Split('|');
-            foreach (string option0 in opts)
+            foreach (string entry in opts)
             {
-                string option = option0;
+                string option = entry;
                 string sval = "";
                 int pos = option.IndexOf("=");
                 if (pos > 0)
@@ -196,7 +196,7 @@ namespace AlnoNor
                         dateFormat = sval;
                         break;
                     case "css":
-                        CSS = sval;
+                        styleSheet = sval;
                         break;
                     case "trace":
                         trace = sval == "1";
@@ -235,7 +235,7 @@ namespace AlnoNor
                 localization = "morning;afternoon;evening";
             }
 
-            string[] ws = localization.Split(';').Select(s => HttpUtility.HtmlEncode(s)).ToArray();
+            string[] timesOfDay = localization.Split(';').Select(s => HttpUtility.HtmlEncode(s)).ToArray();
 
             try
             {
@@ -262,9 +262,9 @@ namespace AlnoNor
                 accountName = user.LoginName;
                 if (accountName.StartsWith("i:"))
                 {
-                    int ipos0 = accountName.IndexOf("|");
-                    if (ipos0 > 0)
-                        accountName = accountName.Substring(ipos0 + 1);
+                    int pos = accountName.IndexOf("|");
+                    if (pos > 0)
+                        accountName = accountName.Substring(pos + 1);
                 }
 
                 lit = template;
@@ -303,20 +303,20 @@ namespace AlnoNor
                     {
                         using (SPSite oSite = new SPSite(siteUrl))
                         {
-                            using (SPWeb myPWEB = oSite.OpenWeb())
+                            using (SPWeb elevatedWeb = oSite.OpenWeb())
                             {
-                                SPUserCollection admins = myPWEB.SiteAdministrators;
-                                string ss = "";
+                                SPUserCollection admins = elevatedWeb.SiteAdministrators;
+                                string names = "";
                                 int cnt = admins.Count;
-                                foreach (SPUser user1 in admins)
+                                foreach (SPUser admin in admins)
                                 {
-                                    if (cnt > 1) ss += "<li>";
-                                    ss += user1.Name;
-                                    if (cnt > 1) ss += "</li>";
+                                    if (cnt > 1) names += "<li>";
+                                    names += admin.Name;
+                                    if (cnt > 1) names += "</li>";
                                 }
-                                if (cnt > 1) ss = "<ul class=AEWEadmins>" + ss + "</ul>";
+                                if (cnt > 1) names = "<ul class=AEWEadmins>" + names + "</ul>";
 
-                                lit = lit.Replace("{siteadmins}", ss);
+                                lit = lit.Replace("{siteadmins}", names);
                             }
                             oSite.Dispose();
                         }
@@ -329,20 +329,20 @@ namespace AlnoNor
                     {
                         using (SPSite oSite = new SPSite(siteUrl))
                         {
-                            using (SPWeb myPWEB = oSite.OpenWeb())
+                            using (SPWeb elevatedWeb = oSite.OpenWeb())
                             {
-                                SPUserCollection admins = myPWEB.AllUsers;
-                                string ss = "";
-                                int cnt = admins.Count;
-                                foreach (SPUser user1 in admins)
+                                SPUserCollection members = elevatedWeb.AllUsers;
+                                string names = "";
+                                int cnt = members.Count;
+                                foreach (SPUser member in members)
                                 {
-                                    if (cnt > 1) ss += "<li>";
-                                    ss += user1.Name;
-                                    if (cnt > 1) ss += "</li>";
+                                    if (cnt > 1) names += "<li>";
+                                    names += member.Name;
+                                    if (cnt > 1) names += "</li>";
                                 }
-                                if (cnt > 1) ss = "<ul class=AEWEadmins>" + ss + "</ul>";
+                                if (cnt > 1) names = "<ul class=AEWEadmins>" + names + "</ul>";
 
-                                lit = lit.Replace("{sitemembers}", ss);
+                                lit = lit.Replace("{sitemembers}", names);
                             }
                             oSite.Dispose();
                         }
@@ -366,11 +366,11 @@ namespace AlnoNor
                 if (trace) dmp += "<li>user placeholders processed";
                 string timeofday = "";
                 if (CurrentSPTime.Hour < 12)
-                    timeofday = ws[0];
+                    timeofday = timesOfDay[0];
                 else if (CurrentSPTime.Hour < 18)
-                    timeofday = ws[1];
+                    timeofday = timesOfDay[1];
                 else
-                    timeofday = ws[2];
+                    timeofday = timesOfDay[2];
 
                 lit = lit.Replace("{timeofday}", timeofday);
 
@@ -393,9 +393,9 @@ namespace AlnoNor
                         {
                             using (SPSite oSite = new SPSite(siteUrl))
                             {
-                                using (SPWeb myPWEB = oSite.OpenWeb())
+                                using (SPWeb elevatedWeb = oSite.OpenWeb())
                                 {
-                                    SPList oUserInfo = myPWEB.SiteUserInfoList;
+                                    SPList oUserInfo = elevatedWeb.SiteUserInfoList;
                                     if (trace) dmp += "<li>accessing User Information List..";
                                     SPListItem oUser = oUserInfo.Items.GetItemById(user.ID);
                                     if (trace) dmp += "OK";
@@ -508,14 +508,14 @@ namespace AlnoNor
 
                                         if (lit.Contains("{fullname}"))
                                         {
-                                            string ss = (string)oUser["FullName"];
-                                            if (!string.IsNullOrEmpty(ss))
+                                            string fullName = (string)oUser["FullName"];
+                                            if (!string.IsNullOrEmpty(fullName))
                                             {
-                                                int lpos = ss.IndexOf(";#");
-                                                if (lpos > 0) ss = ss.Substring(lpos + 2);
+                                                int lpos = fullName.IndexOf(";#");
+                                                if (lpos > 0) fullName = fullName.Substring(lpos + 2);
                                             }
 
-                                            lit = lit.Replace("{fullname}", ss);
+                                            lit = lit.Replace("{fullname}", fullName);
                                         }
                                     }
                                     catch (Exception ex)
@@ -559,9 +559,9 @@ namespace AlnoNor
 
 
                                         dmp += "<hr>Available Columns:";
-                                        foreach (SPField F0 in oUser.Fields)
+                                        foreach (SPField field in oUser.Fields)
                                         {
-                                            dmp += "<br>" + F0.Title + " | <b>" + F0.InternalName + "</b>";
+                                            dmp += "<br>" + field.Title + " | <b>" + field.InternalName + "</b>";
                                         }
                                     }
                                 }
@@ -573,15 +573,15 @@ namespace AlnoNor
 
 
 
-                NameValueCollection mc = HttpContext.Current.Request.QueryString;
-                for (int i = 0; i < mc.Count; i++)
+                NameValueCollection query = HttpContext.Current.Request.QueryString;
+                for (int i = 0; i < query.Count; i++)
                 {
-                    lit = lit.Replace("{" + mc.GetKey(i) + "}", HttpUtility.HtmlEncode(HttpContext.Current.Request.QueryString[mc.GetKey(i)]));
+                    lit = lit.Replace("{" + query.GetKey(i) + "}", HttpUtility.HtmlEncode(HttpContext.Current.Request.QueryString[query.GetKey(i)]));
                 }
 
                 if (trace) dmp += "<li>Filter";
-                if (!string.IsNullOrEmpty(myField))
-                    lit = lit.Replace("{filter}", myField);
+                if (!string.IsNullOrEmpty(filterValue))
+                    lit = lit.Replace("{filter}", filterValue);
 
 
             }
@@ -616,9 +616,9 @@ namespace AlnoNor
                 lit += "<script language=\"javascript\">\n";
                 lit += "var aetof = new Array(3)\n";
 
-                lit += "aetof[0] = '" + ws[0] + "';\n";
-                lit += "aetof[1] = '" + ws[1] + "';\n";
-                lit += "aetof[2] = '" + ws[2] + "';\n";
+                lit += "aetof[0] = '" + timesOfDay[0] + "';\n";
+                lit += "aetof[1] = '" + timesOfDay[1] + "';\n";
+                lit += "aetof[2] = '" + timesOfDay[2] + "';\n";
 
                 lit += "var s = document.getElementById('taldaNor').innerHTML;\n";
                 lit += "var now=new Date();\n";
@@ -631,9 +631,9 @@ namespace AlnoNor
 
                 lit += "</script>\n";
             }
-            if (!string.IsNullOrEmpty(CSS))
+            if (!string.IsNullOrEmpty(styleSheet))
             {
-                lit += "<style>" + CSS + "</style>";
+                lit += "<style>" + styleSheet + "</style>";
             }
 
             writer.Write(lit);
